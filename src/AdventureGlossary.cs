@@ -55,7 +55,7 @@ internal static class AdventureGlossary
     }
 
     /// <summary>Wortlaut für eine Sprache.</summary>
-    private sealed class Lang
+    internal sealed class Lang
     {
         internal static Lang For(string locale) => Texts.Load<Lang>("adventure", locale);
 
@@ -425,7 +425,7 @@ internal static class AdventureGlossary
     }
 
     /// <summary>„[[0, 0.75], [1, 0.25]]" → „Nothing (75%) or 1 (25%)".</summary>
-    private static string DropCounts(float[][] drops, Lang lang)
+    internal static string DropCounts(float[][] drops, Lang lang)
     {
         // Pairs with weight <= 0 are dropped and the count is truncated to int. With nothing left,
         // the result is "?".
@@ -720,7 +720,7 @@ internal static class AdventureGlossary
         g?.GambleRarityChanceByRarity is float[][] t && (int)rarity < t.Length ? t[(int)rarity] : null;
 
     /// <summary>Gewichtsreihe als Anteile; Spalte 0 ist „nicht magisch", die weiteren folgen den Seltenheiten.</summary>
-    private static string Chances(float[] row, Lang lang)
+    internal static string Chances(float[] row, Lang lang)
     {
         if (row == null || row.Length == 0) return null;
         var total = row.Where(r => r > 0).Sum();

@@ -1111,7 +1111,7 @@ internal static class ShardGlossary
             : Localization.instance?.Localize(m.Value) is { } game && !game.StartsWith("[", StringComparison.Ordinal) ? game
             : m.Groups[1].Value));
 
-    private static string RarityName(Dictionary<string, object> table, ItemRarity rarity) =>
+    internal static string RarityName(Dictionary<string, object> table, ItemRarity rarity) =>
         Text(table, "mod_epicloot_" + rarity) ?? rarity.ToString();
 
     private static ItemDrop.ItemData? PrefabItem(string prefab)
@@ -1170,7 +1170,7 @@ internal static class ShardGlossary
     }
 
     // Localized name of the creature a loot table belongs to, or the table name.
-    private static string CreatureName(string prefab)
+    internal static string CreatureName(string prefab)
     {
         // The loot table name is looked up as a creature prefab. Without ZNetScene or a Character,
         // the table name is shown.
