@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using DeepTip;
+using EpicLoot.Config;
 
 var folder = args.Length > 0 ? args[0] : Hosts.SampleData;
 Console.WriteLine($"== Load: EpicLoot and the plugin, data from {folder}");
@@ -13,8 +14,7 @@ Console.WriteLine("== The game switches to German");
 Localization.instance.SetLanguage("German");
 Hosts.Frames(2);
 Console.WriteLine("== A server changes EpicLoot's setting ShardStackingMode");
-var stacking = EpicLoot.Config.ELConfig.ShardStackingMode;
-stacking.BoxedValue = Enum.Parse(stacking.BoxedValue.GetType(), "Full");
+ELConfig.ShardStackingMode.Value = ShardStackingMode.Full;
 Hosts.Frames(1);
 
 foreach (var locale in Api.Locales.OrderBy(l => l))
