@@ -9,6 +9,18 @@ namespace DeepTipEpicLoot.Tests;
 public class RuleTests
 {
     [Fact]
+    public void Texts_FillEveryPageInBothLanguagesWithoutASkippedSectionOrPage()
+    {
+        foreach (var locale in new[] { "de", "en" })
+            Assert.All(Api.Pages(locale).Values, p =>
+            {
+                Assert.False(p.Title.Length == 0 || p.Short.Length == 0 || p.Body.Length == 0, p.Key);
+                Assert.DoesNotContain("{", p.Title + p.Short + p.Body);
+            });
+        Assert.DoesNotMatch("übersprungen|nicht erklärt|fehlt", LogSince(0));
+    }
+
+    [Fact]
     public void Adventure_LeavesOutTargetsWithoutIdOrBiomeMapsWithoutCostAndLootWithoutWeight()
     {
         Assert.StartsWith("2 bounty targets in Meadows", Page("en", "epicloot.adventure.bounty.biome.meadows").Short);

@@ -64,20 +64,9 @@ namespace EpicLoot.Crafting
         public List<ItemAmountConfig> Cost = new();
     }
 
-    public class DisenchantCostsConfig
+    public class DisenchantCostsConfig : PerRarity<List<ItemAmountConfig>>
     {
-        public List<ItemAmountConfig> Magic, Rare, Epic, Legendary, Mythic, Ancient;
-
-        public List<ItemAmountConfig> GetForRarity(ItemRarity rarity) => rarity switch
-        {
-            ItemRarity.Magic => Magic,
-            ItemRarity.Rare => Rare,
-            ItemRarity.Epic => Epic,
-            ItemRarity.Legendary => Legendary,
-            ItemRarity.Mythic => Mythic,
-            ItemRarity.Ancient => Ancient,
-            _ => null,
-        } ?? new List<ItemAmountConfig>();
+        public List<ItemAmountConfig> GetForRarity(ItemRarity rarity) => For(rarity) ?? new List<ItemAmountConfig>();
     }
 
     public class IdentifyTypeConfig

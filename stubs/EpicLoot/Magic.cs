@@ -17,6 +17,36 @@ namespace EpicLoot
             { ItemRarity.Magic, ItemRarity.Rare, ItemRarity.Epic, ItemRarity.Legendary, ItemRarity.Mythic, ItemRarity.Ancient };
     }
 
+    // One entry per rarity, as EpicLoot's config files list them.
+    public class PerRarity<T> where T : class
+    {
+        public T Magic, Rare, Epic, Legendary, Mythic, Ancient;
+
+        public T For(ItemRarity rarity) => rarity switch
+        {
+            ItemRarity.Magic => Magic,
+            ItemRarity.Rare => Rare,
+            ItemRarity.Epic => Epic,
+            ItemRarity.Legendary => Legendary,
+            ItemRarity.Mythic => Mythic,
+            ItemRarity.Ancient => Ancient,
+            _ => null,
+        };
+
+        public void Set(ItemRarity rarity, T value)
+        {
+            switch (rarity)
+            {
+                case ItemRarity.Magic: Magic = value; break;
+                case ItemRarity.Rare: Rare = value; break;
+                case ItemRarity.Epic: Epic = value; break;
+                case ItemRarity.Legendary: Legendary = value; break;
+                case ItemRarity.Mythic: Mythic = value; break;
+                case ItemRarity.Ancient: Ancient = value; break;
+            }
+        }
+    }
+
     public class MagicItemEffectRequirements
     {
         public bool NoRoll;
@@ -48,34 +78,7 @@ namespace EpicLoot
             public float Increment;
         }
 
-        public class ValuesPerRarityDef
-        {
-            public ValueDef Magic, Rare, Epic, Legendary, Mythic, Ancient;
-
-            public ValueDef For(ItemRarity rarity) => rarity switch
-            {
-                ItemRarity.Magic => Magic,
-                ItemRarity.Rare => Rare,
-                ItemRarity.Epic => Epic,
-                ItemRarity.Legendary => Legendary,
-                ItemRarity.Mythic => Mythic,
-                ItemRarity.Ancient => Ancient,
-                _ => null,
-            };
-
-            public void Set(ItemRarity rarity, ValueDef value)
-            {
-                switch (rarity)
-                {
-                    case ItemRarity.Magic: Magic = value; break;
-                    case ItemRarity.Rare: Rare = value; break;
-                    case ItemRarity.Epic: Epic = value; break;
-                    case ItemRarity.Legendary: Legendary = value; break;
-                    case ItemRarity.Mythic: Mythic = value; break;
-                    case ItemRarity.Ancient: Ancient = value; break;
-                }
-            }
-        }
+        public class ValuesPerRarityDef : PerRarity<ValueDef> { }
 
         public string Type;
         public string DisplayText;
