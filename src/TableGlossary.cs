@@ -81,12 +81,12 @@ internal static class TableGlossary
             var title = ShardGlossary.CreatureName(name);
             // Stufen nach Level; ohne Stufen die Tabelle selbst. Drops und Loot fallen je einzeln auf die Tabelle zurück.
             var levels = table.LeveledLoot?.Where(l => l is not null).OrderBy(l => l.Level)
-                .Select(l => (string.Format(lang.Level, l.Level), l.Drops ?? table.Drops, l.Loot ?? table.Loot)).ToList();
-            if (levels is not { Count: > 0 }) levels = [("", table.Drops, table.Loot)];
+                .Select(l => (label: "**" + string.Format(lang.Level, l.Level) + "** ", drops: l.Drops ?? table.Drops, loot: l.Loot ?? table.Loot)).ToList();
+            if (levels is not { Count: > 0 }) levels = [(label: "", drops: table.Drops, loot: table.Loot)];
 
-            var body = string.Join("\n", levels.Select(l => (l.Item1.Length > 0 ? "**" + l.Item1 + "** " : "")
-                + string.Format(lang.Drops, AdventureGlossary.DropCounts(l.Item2, words)) + " "
-                + (Mix(l.Item3, words) is { Length: > 0 } mix ? string.Format(lang.Mix, mix) : lang.NoLoot)));
+            var body = string.Join("\n", levels.Select(l => l.label
+                + string.Format(lang.Drops, AdventureGlossary.DropCounts(l.drops, words)) + " "
+                + (Mix(l.loot, words) is { Length: > 0 } mix ? string.Format(lang.Mix, mix) : lang.NoLoot)));
             Append(json, Key(name), string.Format(lang.Title, title), string.Format(lang.Short, title), body);
             index.Append("\n- [[").Append(Key(name)).Append('|').Append(title).Append("]]");
         }
