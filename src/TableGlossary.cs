@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using EpicLoot;
@@ -23,7 +22,6 @@ internal static class TableGlossary
         internal static Lang For(string locale) => Texts.Load<Lang>("table", locale);
 
         public string Code = "";
-        public CultureInfo Culture = CultureInfo.InvariantCulture;
         public string Title = "", Short = "", Level = "", Drops = "", Mix = "", NoLoot = "";
         public string IndexTitle = "", IndexShort = "", IndexIntro = "";
     }

@@ -1,11 +1,12 @@
 using System;
+using System.Linq;
 using EpicLoot;
 using HarmonyLib;
 
 namespace DeepTipEpicLoot;
 
 /// <summary>
-/// Macht im Item-Tooltip den Namen jedes EpicLoot-Effekts zum Verweis `[[Name]]` auf seine Glossarseite.
+/// Macht im Item-Tooltip den Namen jedes EpicLoot-Effekts in seiner Zeile zum Verweis `[[Schlüssel|Name]]` auf seine Glossarseite.
 /// </summary>
 internal static class TooltipLinks
 {
@@ -28,20 +29,23 @@ internal static class TooltipLinks
     {
         try
         {
-            var effects = item?.GetMagicItem()?.Effects;
+            var effects = item?.GetMagicItem()?.Effects?.Where(e => !string.IsNullOrEmpty(e?.EffectType)).ToList();
             if (effects is null || __result is null) return;
             var table = Texts.EpicLoot(Texts.Current);
-            var text = __result;
-            foreach (var effect in effects)
+            // EpicLoots Postfix hängt je Effekt eine Zeile an, in der Reihenfolge der Effekte.
+            var lines = __result.Split('\n');
+            var first = lines.Length - effects.Count;
+            for (var i = 0; i < effects.Count; i++)
             {
-                // Nur Effekte mit Seite; der Name ist der, den EffectGlossary als Alias anmeldet.
-                if (effect is null || !Api.Has(EffectGlossary.Key(effect.EffectType))
-                    || !MagicItemEffectDefinitions.TryGet(effect.EffectType, out var def)) continue;
+                // Nur Effekte mit Seite; der Verweis führt auf die Seite des Effekts seiner Zeile.
+                var key = EffectGlossary.Key(effects[i].EffectType);
+                if (!Api.Has(key) || !MagicItemEffectDefinitions.TryGet(effects[i].EffectType, out var def)) continue;
                 var name = EffectGlossary.Name(EffectGlossary.Display(def, table));
-                var at = name.Length > 0 ? text.IndexOf(name, StringComparison.Ordinal) : -1;
-                if (at >= 0) text = text.Substring(0, at) + "[[" + name + "]]" + text.Substring(at + name.Length);
+                var line = lines[first + i];
+                var at = name.Length > 0 ? line.IndexOf(name, StringComparison.Ordinal) : -1;
+                if (at >= 0) lines[first + i] = line.Substring(0, at) + "[[" + key + "|" + name + "]]" + line.Substring(at + name.Length);
             }
-            __result = text;
+            __result = string.Join("\n", lines);
         }
         catch (Exception e)
         {

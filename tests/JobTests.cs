@@ -127,9 +127,11 @@ public class JobTests
     [Fact]
     public void Tables_ShowDropCountsAndRarityMixPerLevelWithAnOverview()
     {
-        var greyling = Page("en", TableGlossary.Key("Greyling"));
-        Assert.Equal("Loot of Greyling", greyling.Title);
-        Assert.Equal("Drops none (70%) or 1 (30%). Rarity: 75% Magic, 25% Rare.", greyling.Body);
+        // ZNetScene.Awake brings the creatures: the pages are back at once, titled with their names.
+        Api.Unregister("DeepTip_EpicLoot.Tabellen");
+        new GameObject("_NetScene").AddComponent<ZNetScene>();
+        Assert.Equal("Loot of Greydwarf brute", Page("en", TableGlossary.Key("Greydwarf_Elite")).Title);
+        Assert.Equal("Drops none (70%) or 1 (30%). Rarity: 75% Magic, 25% Rare.", Page("en", TableGlossary.Key("Greyling")).Body);
         Assert.Equal("Drops: keiner (70 %) oder 1 (30 %). Seltenheit: 75 % Magisch, 25 % Selten.", Page("de", TableGlossary.Key("Greyling")).Body);
         Assert.Contains("**Level 3:**", Page("en", TableGlossary.Key("Troll")).Body);
         Assert.Equal(LootRoller.LootTables.Count, Page("en", "epicloot.loot.table").Body.Split("\n- [[epicloot.loot.table.").Length - 1);
@@ -140,8 +142,12 @@ public class JobTests
     public void TooltipLinks_LinkTheEffectNamesOfAMagicItemOnly()
     {
         var sword = ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData;
-        Assert.Equal("Iron sword\nA sword of iron.\n+5% [[Fire Damage]]\n[[Indestructible]]", ItemDrop.ItemData.GetTooltip(sword, 1, false));
-        Assert.Contains("Indestructible", Page("en", EffectGlossary.Key("Indestructible")).Aliases);
+        Assert.Equal("Iron sword\nA sword of iron.\n+5% [[epicloot.effect.addfiredamage|Fire Damage]]\n[[epicloot.effect.indestructible|Indestructible]]",
+            ItemDrop.ItemData.GetTooltip(sword, 1, false));
+        // Two effects of the same name: each line links its own effect's page, no link inside a link.
+        var bronze = ObjectDB.instance.GetItemPrefab("SwordBronze").GetComponent<ItemDrop>().m_itemData;
+        Assert.Equal("Bronze sword\nA sword of bronze.\n+8% [[epicloot.effect.modifydamagelowhealth|Damage]] (Low Health)\n+4% [[epicloot.effect.modifydamage|Damage]]",
+            ItemDrop.ItemData.GetTooltip(bronze, 1, false));
         var axe = ObjectDB.instance.GetItemPrefab("AxeBronze").GetComponent<ItemDrop>().m_itemData;
         Assert.Equal("Bronze axe\nAn axe of bronze.", ItemDrop.ItemData.GetTooltip(axe, 1, false));
     }
@@ -160,7 +166,7 @@ public class JobTests
             foreach (var line in new[] { "EpicLoot-Effekte erklärt", "EpicLoot-Abenteuer erklärt", "Beutetabellen erklärt", "Sets erklärt", "Splittersteine und" })
                 Assert.Contains(line, log);
             var sword = ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData;
-            Assert.Contains("+5% [[Feuerschaden]]", ItemDrop.ItemData.GetTooltip(sword, 1, false));
+            Assert.Contains("+5% [[epicloot.effect.addfiredamage|Feuerschaden]]", ItemDrop.ItemData.GetTooltip(sword, 1, false));
         }
         finally
         {
