@@ -72,7 +72,7 @@ public class JobTests
         Assert.Contains("[[epicloot.set.keeper|The Keeper's Watch]]", piece);
         var set = Page("de", LegendaryGlossary.SetKey("Keeper")).Body;
         Assert.Contains("[[epicloot.effect.bulwark|", set);
-        Assert.Contains("Abklingzeit 3 min", set);
+        Assert.Contains("auszulösen mit B/H/J, Abklingzeit 3 min", set);
     }
 
     [Fact]
@@ -109,6 +109,7 @@ public class JobTests
         Assert.Contains("Ember", Page("en", "epicloot.shardstone.ember").Title);
         Assert.StartsWith("Enchanting material:", Page("en", ShardGlossary.MaterialKey("DustMagic")).Body);
         var before = Page("en", "epicloot.shardslots.serverconfig").Body;
+        Assert.Contains("Runestones from elite creatures: 25%", before);
         try
         {
             ELConfig.ShardStackingMode.Value = ShardStackingMode.Blocked;

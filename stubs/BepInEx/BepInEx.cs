@@ -1,6 +1,8 @@
 // Stand-in for BepInEx, the plugin loader: plugin attributes, the plugin base class, logging and config files.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -11,32 +13,18 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -73,31 +61,41 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), ConfigEntryBase> entries = new();
+        private readonly Dictionary<(string, string), string> written = new();
 
-        public ConfigFile(string configPath, bool saveOnInit) { ConfigFilePath = configPath; }
-
-        public string ConfigFilePath { get; }
+        // Reads the values written in the file, as BepInEx writes it: [Section], Key = Value, # comments.
+        public ConfigFile(string configPath, bool saveOnInit)
+        {
+            if (!File.Exists(configPath)) return;
+            var section = "";
+            foreach (var raw in File.ReadAllLines(configPath))
+            {
+                var line = raw.Trim();
+                var equals = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (!line.StartsWith("#") && equals > 0) written[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
+            }
+        }
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (entries.TryGetValue((section, key), out var known)) return (ConfigEntry<T>)known;
-            var entry = new ConfigEntry<T>(this, defaultValue);
+            // A written value counts; numbers with a dot, true/false and enum names, as BepInEx writes them.
+            var value = !written.TryGetValue((section, key), out var text) ? defaultValue
+                : typeof(T).IsEnum ? (T)Enum.Parse(typeof(T), text) : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            var entry = new ConfigEntry<T>(this, value);
             entries[(section, key)] = entry;
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+        internal void OnSettingChanged() => SettingChanged?.Invoke(this, new SettingChangedEventArgs());
     }
 
     public abstract class ConfigEntryBase
@@ -121,7 +119,7 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 

@@ -16,8 +16,6 @@ namespace EpicLoot.Config
 
     public static class ELConfig
     {
-        public static ConfigFile File;
-
         public static ConfigEntry<BossBountyMode> BossBountyMode;
         public static ConfigEntry<bool> RemovePurchasedGambles;
         public static ConfigEntry<bool> EnableLimitedBountiesInProgress;
@@ -55,7 +53,6 @@ namespace EpicLoot.Config
 
         internal static void Bind(ConfigFile file)
         {
-            File = file;
             BossBountyMode = file.Bind("Adventure", "Boss Bounty Mode", Config.BossBountyMode.Default, "Whether defeating bosses unlocks bounties.");
             RemovePurchasedGambles = file.Bind("Adventure", "Remove Purchased Gambles", true, "A bought gamble leaves the offer until the next refresh.");
             EnableLimitedBountiesInProgress = file.Bind("Adventure", "Limit Bounties In Progress", true, "Limits how many bounties can run at once.");

@@ -13,17 +13,12 @@ namespace EpicLoot.LegendarySystem
         public MagicItemEffectDefinition.ValuesPerRarityDef Values;
     }
 
-    public class TextureReplacementInfo
-    {
-        public string ItemID;
-        public string MainTexture;
-    }
+    public class TextureReplacementInfo { }
 
     public class LegendaryInfo
     {
         public string ID;
         public string Name;
-        public string Description;
         public MagicItemEffectRequirements Requirements;
         public List<GuaranteedMagicEffect> GuaranteedMagicEffects = new();
         public int GuaranteedEffectCount;
@@ -39,10 +34,7 @@ namespace EpicLoot.LegendarySystem
         public GuaranteedMagicEffect Effect;
     }
 
-    public class SetGlow
-    {
-        public string Color;
-    }
+    public class SetGlow { }
 
     public class LegendarySetInfo
     {

@@ -6,25 +6,17 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
-        private bool destroyed;
         public string name = "";
         public HideFlags hideFlags;
 
-        // Unity reads a destroyed object as false.
-        public static implicit operator bool(Object o) => o is not null && !o.destroyed;
+        // Unity reads a missing object as false.
+        public static implicit operator bool(Object o) => o is not null;
 
         public static void DontDestroyOnLoad(Object target) { }
-
-        public static void Destroy(Object target)
-        {
-            if (target is null) return;
-            target.destroyed = true;
-            if (target is GameObject go) foreach (var c in go.components) c.destroyed = true;
-        }
     }
 
     public class GameObject : Object
@@ -37,7 +29,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component
         {
             var component = (T)Activator.CreateInstance(typeof(T), nonPublic: true);
-            component.gameObject = this;
             component.name = name;
             components.Add(component);
             if (component is MonoBehaviour behaviour)
@@ -51,11 +42,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
     }
 
-    public class Component : Object
-    {
-        public GameObject gameObject { get; internal set; }
-        public T GetComponent<T>() where T : class => gameObject?.GetComponent<T>();
-    }
+    public class Component : Object { }
 
     public class MonoBehaviour : Component
     {

@@ -112,10 +112,8 @@ public class ZNetScene : MonoBehaviour
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { instance = this; }
+    private void Start() { }
 }
 
 public class LocalizationSettings : ScriptableObject
