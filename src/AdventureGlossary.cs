@@ -596,10 +596,11 @@ internal static class AdventureGlossary
     /// <summary>Schlüsselteil und Anzeigename je Boss.</summary>
     private static (string key, string shown) BossTier(string bossKey, Lang lang)
     {
-        // A boss key found in a biome's BossDefeatedKeys uses the biome's slug and label, so the
-        // page key matches the biome page naming.
+        // A boss key that is the only one in a biome's BossDefeatedKeys uses the biome's slug and
+        // label, so the page key matches the biome page naming. Each key of a biome with several
+        // bosses keeps its own, or their pages would share one key.
         var d = BiomeDataManager.BiomesInOrder?.FirstOrDefault(d => d?.BossDefeatedKeys?.Contains(bossKey) == true);
-        if (d is not null) return (Slug(d.Biome), string.Format(lang.TierLabel, BiomeTitle(d.Biome, lang)));
+        if (d is not null && d.BossDefeatedKeys.All(k => k == bossKey)) return (Slug(d.Biome), string.Format(lang.TierLabel, BiomeTitle(d.Biome, lang)));
 
         // Other keys are lower-cased and keep only letters, digits, "_" and "-". Example: "My
         // Key!2" becomes "mykey2". If nothing is left, the key becomes "unknown".
