@@ -228,10 +228,10 @@ internal static class AdventureGlossary
             // targets is never empty here, so "0" is only a guard. The index line gets the target
             // count, the number of gold-token targets, and the coin range, e.g. coins 100 and 250
             // give "100–250".
-            var gold = Range(targets.Select(t => t.RewardCoins), lang) ?? "0";
+            var coins = Range(targets.Select(t => t.RewardCoins), lang) ?? "0";
             index.Append("\n- [[").Append(entry.Key).Append('|').Append(BiomeTitle(biome, lang))
                  .Append("]]: ").Append(string.Format(lang.BountyIndexLine, targets.Count,
-                     targets.Count(t => t.RewardGold > 0), gold));
+                     targets.Count(t => t.RewardGold > 0), coins));
         }
 
         // The overview is added only when at least one biome has a page.
@@ -498,8 +498,8 @@ internal static class AdventureGlossary
         // types is listed once per boss.
         foreach (var type in gamble.Gambles.Where(t => !string.IsNullOrEmpty(t)).Distinct())
         {
-            if (!GatedItemTypeHelper.ItemsByTypeAndBoss.TryGetValue(type, out var byR) || byR is null) continue;
-            foreach (var kv in byR)
+            if (!GatedItemTypeHelper.ItemsByTypeAndBoss.TryGetValue(type, out var itemsByBoss) || itemsByBoss is null) continue;
+            foreach (var kv in itemsByBoss)
             {
                 // Items under the "none" key, compared case-insensitively, get no boss page.
                 if (kv.Value is null || string.Equals(kv.Key, "none", StringComparison.OrdinalIgnoreCase)) continue;
@@ -526,8 +526,8 @@ internal static class AdventureGlossary
         {
             var items = byBoss[boss].Where(i => i.Length > 0).ToList();
             if (items.Count == 0) continue;
-            var (key, shown) = BossTier(boss, lang);
-            var slug = "epicloot.adventure.gamble.prices." + key;
+            var (slug, shown) = BossTier(boss, lang);
+            var key = "epicloot.adventure.gamble.prices." + slug;
 
             var rows = items.Select(i =>
             {
@@ -542,7 +542,7 @@ internal static class AdventureGlossary
             var min = rows.Min(r => r.price);
             var max = rows.Max(r => r.price);
             var range = min == max ? min.ToString(lang.Culture) : $"{min}–{max}";
-            sb.Append("\n- [[").Append(slug).Append('|').Append(shown).Append("]]: ")
+            sb.Append("\n- [[").Append(key).Append('|').Append(shown).Append("]]: ")
               .Append(string.Format(lang.PricesRange, range, rows.Count));
 
             var body = new StringBuilder();
@@ -554,7 +554,7 @@ internal static class AdventureGlossary
             }
             body.Append("\n\n").Append(TokenPrices(gamble, lang));
 
-            tiersOut.Add(new Entry(slug, string.Format(lang.TierTitle, shown),
+            tiersOut.Add(new Entry(key, string.Format(lang.TierTitle, shown),
                 Cut(string.Format(lang.TierShort, shown, range)), body.ToString(),
                 new[] { "epicloot.adventure.gamble.prices", "epicloot.adventure.gamble.offers" }));
         }
@@ -594,7 +594,7 @@ internal static class AdventureGlossary
     }
 
     /// <summary>Schlüsselteil und Anzeigename je Boss.</summary>
-    private static (string key, string shown) BossTier(string bossKey, Lang lang)
+    private static (string slug, string shown) BossTier(string bossKey, Lang lang)
     {
         // A boss key that is the only one in a biome's BossDefeatedKeys uses the biome's slug and
         // label, so the page key matches the biome page naming. Each key of a biome with several
