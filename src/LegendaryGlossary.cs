@@ -53,7 +53,7 @@ namespace DeepTipEpicLoot
             {
                 var marker = new HarmonyMethod(typeof(LegendaryGlossary), nameof(MarkDirty));
                 var refresh = AccessTools.Method(typeof(UniqueLegendaryHelper), "RefreshDerived");
-                var effectInit = AccessTools.Method(typeof(AbilityDefinitions), "Initialize");
+                var abilityInit = AccessTools.Method(typeof(AbilityDefinitions), "Initialize");
 
                 if (refresh != null)
                 {
@@ -64,9 +64,9 @@ namespace DeepTipEpicLoot
                     Plugin.Log.LogWarning("UniqueLegendaryHelper.RefreshDerived fehlt; Unikate und Sets werden nur beim Start erklärt.");
                 }
 
-                if (effectInit != null)
+                if (abilityInit != null)
                 {
-                    harmony.Patch(effectInit, postfix: marker);
+                    harmony.Patch(abilityInit, postfix: marker);
                 }
             }
             catch (Exception e)
@@ -381,7 +381,7 @@ namespace DeepTipEpicLoot
             var extra = full > 0 && pieces.Count > full;
             // The set's looks sentence is shown when any look is present or when more pieces are
             // listed than a full set needs.
-            if (looks.Length > 0 | extra)
+            if (looks.Length > 0 || extra)
             {
                 body.Append("\n\n").Append(looks);
                 if (extra)
@@ -512,7 +512,7 @@ namespace DeepTipEpicLoot
             // Guaranteed leaves out.
             var pinned = (u.GuaranteedMagicEffects ?? new List<GuaranteedMagicEffect>()).Count(g => g != null);
             var parts = new List<string>();
-            var fixedTo = int.MaxValue;
+            var fewestRolled = int.MaxValue;
             foreach (var tier in tiers)
             {
                 List<int> counts;
@@ -528,16 +528,16 @@ namespace DeepTipEpicLoot
                 }
                 if (counts.Count == 0) continue;
                 // The smallest count over all tiers is the guaranteed minimum used below.
-                fixedTo = Math.Min(fixedTo, counts.Min());
+                fewestRolled = Math.Min(fewestRolled, counts.Min());
                 parts.Add(w.Lang.Rarities[(int)tier] + " "
                     + (counts.Min() == counts.Max() ? counts.Min().ToString() : counts.Min() + "–" + counts.Max()));
             }
 
             var text = "**" + w.CountLabel + "** " + (parts.Count > 0 ? string.Format(w.CountRolled, string.Join(", ", parts)) : w.CountRolledPlain);
             // The note appears when more effects are guaranteed than the smallest rolled count: 3
-            // guaranteed against a minimum of 2 adds "at least 3". With no table read, fixedTo
+            // guaranteed against a minimum of 2 adds "at least 3". With no table read, fewestRolled
             // stays MaxValue, counts as 0, and any guaranteed effect adds the note.
-            if (pinned > 0 && pinned > (fixedTo == int.MaxValue ? 0 : fixedTo))
+            if (pinned > 0 && pinned > (fewestRolled == int.MaxValue ? 0 : fewestRolled))
             {
                 text += string.Format(w.CountAtLeast, pinned);
             }
