@@ -243,13 +243,13 @@ internal static class ShardGlossary
             DeepTip.Api.Unregister(Owner);
             foreach (var locale in locales)
             {
-                DeepTip.Api.Register(Owner, Build(Lang.For(locale), Texts.EpicLoot(locale), data, out var count, out var count2), locale);
+                DeepTip.Api.Register(Owner, Build(Lang.For(locale), Texts.EpicLoot(locale), data, out var stoneCount, out var materialCount), locale);
                 // The first locale's counts only feed the log line. An empty locale list logs
                 // zeros.
                 if (locale == locales[0])
                 {
-                    stones = count;
-                    materials = count2;
+                    stones = stoneCount;
+                    materials = materialCount;
                 }
             }
             Plugin.Log.LogInfo($"{stones} EpicLoot-Splittersteine und {materials} Materialien erklärt (Konfiguration geladen: Splittersteine {Shards.ShardDefinitions.ShardEffects.Count}, Umwandlungen {data.Conversions.Count}, Opfer-Regeln {data.Sacrifice.Count}, Beutetabellen {data.LootTableCount})");
@@ -650,12 +650,12 @@ internal static class ShardGlossary
         var tables = new HashSet<string>(StringComparer.Ordinal);
         foreach (var pair in data.DirectLoot.Where(p => IsStone(p.Key, prefix)))
             foreach (var drop in pair.Value) tables.Add(drop.Table);
-        foreach (var table2 in tables.OrderBy(t => t, StringComparer.Ordinal))
+        foreach (var tableName in tables.OrderBy(t => t, StringComparer.Ordinal))
         {
             // Only the first drop found for each table is described, even when the table drops
             // this stone at several levels. First always finds one, because tables was filled from
             // the same drops.
-            var drop = data.DirectLoot.Where(p => IsStone(p.Key, prefix)).SelectMany(p => p.Value).First(x => x.Table == table2);
+            var drop = data.DirectLoot.Where(p => IsStone(p.Key, prefix)).SelectMany(p => p.Value).First(x => x.Table == tableName);
             direct.Add(TableDrop(lang, table, drop.Table, drop.Level, drop.Drop));
         }
         // Tables already listed as direct drops are not counted again among set drops.
@@ -804,9 +804,9 @@ internal static class ShardGlossary
             // Amounts of the same material within one cost are summed, and costs without it add
             // nothing.
             foreach (var c in costs.EnchantCosts ?? [])
-                AddCost(uses, c?.Cost, prefab, Link("epicloot.table.enchant", lang.Enchant) + " " + Group(c?.ItemTypes, lang) + "(" + RarityName(table, (ItemRarity)(c?.Rarity ?? ItemRarity.Magic)) + ")");
+                AddCost(uses, c?.Cost, prefab, Link("epicloot.table.enchant", lang.Enchant) + " " + Group(c?.ItemTypes, lang) + "(" + RarityName(table, c?.Rarity ?? ItemRarity.Magic) + ")");
             foreach (var c in costs.AugmentCosts ?? [])
-                AddCost(uses, c?.Cost, prefab, Link("epicloot.table.augment", lang.Augment) + " " + Group(c?.ItemTypes, lang) + "(" + RarityName(table, (ItemRarity)(c?.Rarity ?? ItemRarity.Magic)) + ")");
+                AddCost(uses, c?.Cost, prefab, Link("epicloot.table.augment", lang.Augment) + " " + Group(c?.ItemTypes, lang) + "(" + RarityName(table, c?.Rarity ?? ItemRarity.Magic) + ")");
             AddRuneCosts(uses, costs.RuneExtractCosts, prefab, Link("epicloot.runes.extract", lang.RuneExtract), lang, table);
             AddRuneCosts(uses, costs.RuneEtchCosts, prefab, Link("epicloot.runes.etch", lang.RuneEtch), lang, table);
             AddRuneCosts(uses, costs.RuneSetExtractCosts, prefab, Link("epicloot.sets.rune", lang.SetExtract), lang, table);
@@ -861,7 +861,7 @@ internal static class ShardGlossary
     private static void AddRuneCosts(List<string> uses, List<RuneCostConfig>? costs, string prefab, string label, Lang lang, Dictionary<string, object> table)
     {
         foreach (var c in costs ?? [])
-            AddCost(uses, c?.Cost, prefab, label + " (" + string.Format(lang.ItemRarity, RarityName(table, (ItemRarity)(c?.Rarity ?? ItemRarity.Magic))) + ")");
+            AddCost(uses, c?.Cost, prefab, label + " (" + string.Format(lang.ItemRarity, RarityName(table, c?.Rarity ?? ItemRarity.Magic)) + ")");
     }
 
     private static string Group(List<string>? types, Lang lang, bool noun = false)
@@ -984,7 +984,7 @@ internal static class ShardGlossary
 
         // Each line falls back to the value given here when its setting is missing or has another
         // type.
-        Entry entry = new Entry
+        return new Entry
         {
             Key = ServerConfigKey,
             Title = lang.ConfigTitle,
@@ -1018,7 +1018,6 @@ internal static class ShardGlossary
             },
             See = { "epicloot.shardslots.rules", "epicloot.shardslots.removal", "epicloot.shardstone.stacking", "epicloot.runes.extractmode", "epicloot.brokkrgift" },
         };
-        return entry;
     }
 
     private static string YesNo(bool value, Lang lang) => value ? lang.Yes : lang.No;
@@ -1032,7 +1031,7 @@ internal static class ShardGlossary
         catch { return null; }
     }
 
-    // ---- per-stone and per-effect lines, for EpicLootMod and EpicLootEffects ----
+    // ---- per-stone and per-effect lines, for EffectGlossary ----
 
     // An effect EpicLoot synthesized for shards only; failing that list, one that
     // can't be rolled, augmented, disenchanted or runified and sits on some stone.
@@ -1193,13 +1192,12 @@ internal static class ShardGlossary
 
         // Placeholder 0 and placeholders without an argument show as X.
         var args = Args(effectType, sample);
-        var culture = CultureInfo.InvariantCulture;
         var rendered = Placeholder.Replace(Tags.Replace(template, ""), m =>
         {
             int i = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
             // Titles format with the invariant culture, while DisplayValue uses the locale's
             // culture. The default format 0.## drops trailing zeros.
-            return i == 0 || i >= args.Length ? "X" : Format(args[i], m.Groups[2].Success ? m.Groups[2].Value : "0.##", culture);
+            return i == 0 || i >= args.Length ? "X" : Format(args[i], m.Groups[2].Success ? m.Groups[2].Value : "0.##", CultureInfo.InvariantCulture);
         });
         return Plain(rendered).Trim(LinkUnsafe); // stray braces are invalid link syntax
     }
