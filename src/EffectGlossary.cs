@@ -317,8 +317,7 @@ namespace DeepTipEpicLoot
             if (Doppelpunkt > 0) Feststehend = Feststehend.Substring(0, Doppelpunkt);
             Feststehend = Feststehend.Trim(NameTrim);
             // With no text at all, FirstOrDefault can return null, so "" is returned instead.
-            string davon = Feststehend.Length > 0 ? Feststehend : Placeholder.Split(Ohne).Select(part => part.Trim(NameTrim)).OrderByDescending(part => part.Length).FirstOrDefault();
-            return davon != null ? davon : "";
+            return Feststehend.Length > 0 ? Feststehend : Placeholder.Split(Ohne).Select(part => part.Trim(NameTrim)).OrderByDescending(part => part.Length).FirstOrDefault() ?? "";
         }
 
         // Welcher Effekt einen Namen trägt: Nur eindeutige Namen; teilen sich genau ein
@@ -426,7 +425,7 @@ namespace DeepTipEpicLoot
 
             string Out = "**" + lang.Values + "** " + string.Join(", ", parts);
             // Die Schrittweite nur, wenn sie für alle Stufen gleich, positiv und nicht 1 ist.
-            if (same && step != null && step.GetValueOrDefault() > 0f && !Mathf.Approximately(step.GetValueOrDefault(), 1f))
+            if (same && step > 0f && !Mathf.Approximately(step.Value, 1f))
             {
                 Out += " (" + string.Format(lang.Steps, Num(step.Value, lang)) + ")";
             }
