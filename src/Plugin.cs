@@ -31,19 +31,19 @@ public sealed class Plugin : BaseUnityPlugin
         var harmony = new Harmony(Guid);
         TooltipLinks.Patch(harmony);                       // `[[text]]` im Item-Tooltip
         Concepts.Register();                               // „EpicLoot“ im Glossar
-        AdventureGlossary.Hook(harmony);                   // die neuen EpicLoot-Glyphen der Legenden-Karten
+        AdventureGlossary.Hook(harmony);                   // Kopfgelder, Schatzkarten & Glücksspiel-Preise
         // Effekttexte erst, wenn EpicLoots eigene Einträge da sind — der löscht beim Nachbauen
         // sonst das, was man vorher geschriebenem ergänzt hat.
         MagicItemEffectDefinitions.OnSetupMagicItemEffectDefinitions += EffectGlossary.Rebuild;
         // Legendary entries are only flagged here; the per-frame LegendaryGlossary.Update call
         // handles them.
         MagicItemEffectDefinitions.OnSetupMagicItemEffectDefinitions += LegendaryGlossary.MarkDirty;
-        LegendaryGlossary.Patch(harmony);                  // Kartenbilder & Kartentext, je Sprache
+        LegendaryGlossary.Patch(harmony);                  // Unikate, Set-Teile & Sets, je Sprache
         // The event fires only on EpicLoot's next setup. If its definitions already exist, build
         // the effect entries now instead of waiting.
         if (MagicItemEffectDefinitions.AllDefinitions.Count > 0)
             EffectGlossary.Rebuild();
-        ShardGlossary.Init(harmony);                       // Kristall-Fassungen & Materialien
+        ShardGlossary.Init(harmony);                       // Splittersteine & Materialien
         TableGlossary.Hook(harmony);                       // Seltenheiten in Epic Loots Drop-Tabellen
         TableGlossary.Rebuild();
     }
